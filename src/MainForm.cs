@@ -894,11 +894,11 @@ namespace Projectplanner {
         string DocPad(string rel) {
             if (string.IsNullOrWhiteSpace(rel)) return null;
             try {
-                // The base gets a trailing backslash so a sibling such as "documenten2" does not
+                // The base gets a trailing separator so a sibling such as "documenten2" does not
                 // pass the prefix check. GetFullPath resolves "..", so "../x" ends up outside the
                 // base and gives null.
-                string basis = Path.GetFullPath(DocMap()).TrimEnd('\\') + "\\";
-                string pad = Path.GetFullPath(Path.Combine(basis, rel.Replace('/', '\\')));
+                string basis = Path.GetFullPath(DocMap()).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                string pad = Path.GetFullPath(Path.Combine(basis, rel.Replace('/', Path.DirectorySeparatorChar)));
                 return pad.StartsWith(basis, StringComparison.OrdinalIgnoreCase) ? pad : null;
             } catch { return null; }
         }
