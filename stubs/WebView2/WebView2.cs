@@ -14,9 +14,13 @@ using Microsoft.Web.WebView2.Core;
 
 namespace Microsoft.Web.WebView2.WinForms {
     public class WebView2 : Control {
-        readonly TextBox verkeer = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill };
+        readonly TextBox verkeer = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false };
 
-        public WebView2() { Controls.Add(verkeer); }
+        public WebView2() {
+            Controls.Add(verkeer);
+            // Dock = Fill laat Mono's TextBox één regel hoog; daarom de maat zelf volgen.
+            SizeChanged += delegate { verkeer.SetBounds(0, 0, ClientSize.Width, ClientSize.Height); };
+        }
 
         public CoreWebView2 CoreWebView2 { get; private set; }
 
