@@ -24,9 +24,9 @@ namespace Projectplanner {
 
         static JavaScriptSerializer Json() { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }; }
 
+        // Dezelfde WebClient als voor updates (TLS 1.2, UTF-8), met het token als dat er is.
         static WebClient Client(string token) {
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            var wc = new WebClient { Encoding = Encoding.UTF8 };
+            WebClient wc = Bijwerken.Downloader();
             if (token != null) wc.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
             return wc;
         }
