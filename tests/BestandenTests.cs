@@ -72,8 +72,9 @@ namespace Projectplanner.Tests {
                 Assert.StartsWith("Het document kon niet worden geopend: ", p.Wacht("info:"));
                 p.Stuur("doc-weg:../x");
                 p.Stuur("doc-weg:Z12a/a.txt");
-                p.Stuur("backups?");
-                p.Wacht("backups:");
+                // "backups:" kan ook van de automatische back-up komen; dit antwoord volgt zeker op doc-weg.
+                p.Stuur("doc-open:Z12a/a.txt");
+                Assert.StartsWith("Het bestand is niet gevonden.", p.Wacht("info:"));
                 Assert.False(File.Exists(doc));
                 Assert.True(File.Exists(Path.Combine(map, "x")));
             }
@@ -85,7 +86,7 @@ namespace Projectplanner.Tests {
                 p.Stuur("mailto:https://example.com");
                 p.Stuur("mailto:mailto:a@example.com");
                 Assert.StartsWith("Het mailprogramma kon niet worden geopend: ", p.Wacht("info:"));
-                Assert.Single(p.Gezien.Where(m => m.StartsWith("info:")));
+                Assert.Single(p.Gezien, m => m.StartsWith("info:"));
             }
         }
     }
