@@ -173,11 +173,11 @@ namespace Projectplanner {
 
         // ── Back-ups en updates ─────────────────────────────────────────────────
         void BackupAlsNodig(bool handmatig) {
-            // A manual request gets feedback; the hourly and start-up calls return silently. With
-            // no folder and no read-only flag, the message shown is the "already running" text.
+            // A manual request gets feedback; the hourly and start-up calls return silently.
             if (werkDir == null || alleenLezen || backupBezig) {
                 if (handmatig)
-                    Info(alleenLezen ? "De gedeelde map is alleen-lezen; er kan geen back-up worden gemaakt." : "Er wordt al een back-up gemaakt.");
+                    Info(werkDir == null ? "Er is geen gedeelde map geopend; er kan geen back-up worden gemaakt."
+                        : alleenLezen ? "De gedeelde map is alleen-lezen; er kan geen back-up worden gemaakt." : "Er wordt al een back-up gemaakt.");
                 return;
             }
             backupBezig = true;

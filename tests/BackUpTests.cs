@@ -30,7 +30,7 @@ namespace Projectplanner.Tests {
                 p.Stuur("backups?");
                 Assert.Equal("[]", p.Wacht("backups:"));
                 p.Stuur("backup-nu");
-                Assert.Equal("Er wordt al een back-up gemaakt.", p.Wacht("info:"));
+                Assert.Equal("Er is geen gedeelde map geopend; er kan geen back-up worden gemaakt.", p.Wacht("info:"));
             }
         }
 
