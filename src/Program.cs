@@ -11,14 +11,14 @@ namespace Projectplanner
         [STAThread]
         static void Main(string[] args)
         {
-            string profile = null;
-            bool staOverAlle = false;
+            string profiel = null;
+            bool elkeMap = false;
             for (int i = 0; i < args.Length; i++)
             {
                 // A profile flag with no following value is skipped rather than consuming past the
                 // end of args.
-                if (args[i] == "--profiel" && i + 1 < args.Length) profile = args[++i];
-                else if (args[i] == "--sta-elke-map-toe") staOverAlle = true;
+                if (args[i] == "--profiel" && i + 1 < args.Length) profiel = args[++i];
+                else if (args[i] == "--sta-elke-map-toe") elkeMap = true;
                 else if (args[i] == "--back-up")
                 {
                     // The backup switch ends argument parsing at once and returns before any
@@ -29,7 +29,7 @@ namespace Projectplanner
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainForm(profile, staOverAlle));
+            Application.Run(new MainForm(profiel, elkeMap));
         }
 
         // "Geplande taak": maakt de back-up van vandaag en stopt weer — zonder het venster van de app.
