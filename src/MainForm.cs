@@ -257,17 +257,17 @@ namespace Projectplanner {
             DateTime begin = DateTime.Now;
             UpdateLog("Update naar " + versie + " gestart (huidige versie " + Application.ProductVersion + "), download van " + url);
 
-            var web = Bijwerken.Downloader();
+            var wc = Bijwerken.Downloader();
             int laatste = -1;
-            web.DownloadProgressChanged += (s, a) => {
+            wc.DownloadProgressChanged += (s, a) => {
                 // The percentage is rounded down to a multiple of 5 (37 becomes 35), and a message
                 // goes out only when that value changes, so at most about 21 progress messages are
                 // sent.
                 int pct = a.ProgressPercentage / 5 * 5;
                 if (pct != laatste) { laatste = pct; Post("updatestatus:De nieuwe versie wordt gedownload… " + pct + "%"); }
             };
-            web.DownloadFileCompleted += (s, a) => {
-                web.Dispose();
+            wc.DownloadFileCompleted += (s, a) => {
+                wc.Dispose();
                 try {
                     if (a.Error != null) throw new InvalidOperationException("downloaden mislukt (" + a.Error.GetBaseException().Message + ")");
                     // The file can vanish between download and check, for example when a scanner
@@ -296,7 +296,7 @@ namespace Projectplanner {
                 }
             };
             Post("updatestatus:De nieuwe versie wordt gedownload…");
-            web.DownloadFileAsync(new Uri(url), doel);
+            wc.DownloadFileAsync(new Uri(url), doel);
         }
 
         // ── Berichten vanuit de webpagina ───────────────────────────────────────
