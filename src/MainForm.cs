@@ -825,8 +825,7 @@ namespace Projectplanner {
 
                 // ── Verzenden of concept klaarzetten ────────────────────────────
                 if (val("methode") == "m365") {
-                    string basis = basisDir;
-                    await Task.Run(() => Mailen.Verstuur365(basis, aan, cc, bcc, onderwerp, tekst, pdf));
+                    await Task.Run(() => Mailen.Verstuur365(basisDir, aan, cc, bcc, onderwerp, tekst, pdf));
                     Post("mail-klaar:" + json.Serialize(new Dictionary<string, object> { { "id", id }, { "ok", true }, { "hoe", "verstuurd" } }));
                 } else {
                     string hoe = Mailen.OpenConcept(aan, cc, bcc, onderwerp, tekst, pdf, tijdelijk);
@@ -927,11 +926,11 @@ namespace Projectplanner {
                     string map = Path.Combine(DocMap(), koppeling);
                     Directory.CreateDirectory(map);
                     // Tijdstempel vooraan, zodat bestanden met dezelfde naam elkaar niet overschrijven.
-                    string gestuwd = DateTime.Now.ToString("yyyyMMdd-HHmmss") + " " + naam;
-                    File.Copy(dlg.FileName, Path.Combine(map, gestuwd), false);
+                    string opslagNaam = DateTime.Now.ToString("yyyyMMdd-HHmmss") + " " + naam;
+                    File.Copy(dlg.FileName, Path.Combine(map, opslagNaam), false);
                     // The stored path uses a forward slash; DocPad converts it back when the file
                     // is opened or removed.
-                    Post("doc-gekozen:{\"rel\":" + J(onderwerp) + ",\"naam\":" + J(naam) + ",\"bestand\":" + J(koppeling + "/" + gestuwd) + ",\"grootte\":" + bestand.Length + "}");
+                    Post("doc-gekozen:{\"rel\":" + J(onderwerp) + ",\"naam\":" + J(naam) + ",\"bestand\":" + J(koppeling + "/" + opslagNaam) + ",\"grootte\":" + bestand.Length + "}");
                 } catch (Exception ex) { Info("Het document kon niet worden gekoppeld: " + ex.Message); }
             }
         }
