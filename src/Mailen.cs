@@ -95,13 +95,13 @@ namespace Projectplanner {
         public static void Afmelden(string basis) { try { File.Delete(TokenBestand(basis)); } catch { } }
 
         public static void Verstuur365(string basis, string aan, string cc, string bcc, string onderwerp, string tekst, string pdf) {
-            var kept = LeesToken(basis);
-            if (kept == null) throw new InvalidOperationException("Je bent niet aangemeld bij Microsoft 365. Meld je eerst aan in de instellingen.");
-            string clientId = Tekst(kept, "client_id");
+            var bewaard = LeesToken(basis);
+            if (bewaard == null) throw new InvalidOperationException("Je bent niet aangemeld bij Microsoft 365. Meld je eerst aan in de instellingen.");
+            string clientId = Tekst(bewaard, "client_id");
             var token = Formulier(Aanmelding + "token", new NameValueCollection {
-                { "grant_type", "refresh_token" }, { "client_id", clientId }, { "refresh_token", Tekst(kept, "refresh_token") }, { "scope", Scope } });
+                { "grant_type", "refresh_token" }, { "client_id", clientId }, { "refresh_token", Tekst(bewaard, "refresh_token") }, { "scope", Scope } });
             if (Tekst(token, "access_token") == null) throw new InvalidOperationException("De aanmelding bij Microsoft 365 is verlopen: " + Fout(token) + " Meld je opnieuw aan.");
-            if (Tekst(token, "refresh_token") != null) BewaarToken(basis, clientId, Tekst(token, "refresh_token"), Tekst(kept, "email"), Tekst(kept, "naam"));
+            if (Tekst(token, "refresh_token") != null) BewaarToken(basis, clientId, Tekst(token, "refresh_token"), Tekst(bewaard, "email"), Tekst(bewaard, "naam"));
 
             var bijlage = new Dictionary<string, object> {
                 { "@odata.type", "#microsoft.graph.fileAttachment" }, { "name", Path.GetFileName(pdf) },
